@@ -1,0 +1,9 @@
+namespace NetLib
+{
+    public enum FileDownloadError
+    {
+        GeneralError,
+        NoHosts,
+        IOError
+    }
+}

@@ -1,0 +1,11 @@
+namespace NetLib
+{
+    public enum HostError
+    {
+        DeadHost,
+        UnresumableHost,
+        IOError,
+        BadFile,
+        NoFile
+    }
+}

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using Xunit;
+
+namespace NetLib.Tests
+{
+    public class FileDownloaderTests
+    {
+        // A FileDownloader wired as a caller wires it, its events written down in order.
+        class Watch
+        {
+            public readonly FileDownloader Downloader;
+            public readonly List<string> Events = new List<string>();
+            public ulong Progress;
+            readonly ManualResetEventSlim Ended = new ManualResetEventSlim();
+
+            public Watch()
+            {
+                Downloader = new FileDownloader(4, TestHost.ChunkSize);
+                Downloader.OnComplete = Name => End("complete " + Name);
+                Downloader.OnError = (Name, e) => End("error " + Name + " " + e);
+                Downloader.OnStop = () => End("stop");
+                Downloader.OnDeadHost = (Url, Name) => { lock (Events) Events.Add("dead " + Url + " " + Name); };
+                Downloader.OnProgress = (Bytes, Rate) => Progress = Bytes;
+            }
+
+            void End(string Event)
+            {
+                lock (Events) Events.Add(Event);
+                Ended.Set();
+            }
+
+            public string Wait()
+            {
+                Assert.True(Ended.Wait(30000), "no end event");
+                lock (Events) return Events.First(e => !e.StartsWith("dead "));
+            }
+        }
+
+        public FileDownloaderTests()
+        {
+            foreach (string Folder in new[] { "Installs", "Temp" })
+            {
+                if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+                Directory.CreateDirectory(Folder);
+            }
+        }
+
+        static string Md5(byte[] Bytes, int Offset, int Count)
+        {
+            return Convert.ToHexString(MD5.HashData(new ReadOnlySpan<byte>(Bytes, Offset, Count)));
+        }
+
+        static List<string> ChunkHashes()
+        {
+            List<string> Hashes = new List<string>();
+            for (int Offset = 0; Offset < TestHost.Data.Length; Offset += TestHost.ChunkSize)
+            {
+                Hashes.Add(Md5(TestHost.Data, Offset, Math.Min(TestHost.ChunkSize, TestHost.Data.Length - Offset)));
+            }
+            return Hashes;
+        }
+
+        static string Download(Watch w, string Name, params string[] Paths)
+        {
+            w.Downloader.Download(new Queue<Uri>(Paths.Select(TestHost.Url)), Name, (ulong)TestHost.Data.Length, ChunkHashes(), Md5(TestHost.Data, 0, TestHost.Data.Length));
+            return w.Wait();
+        }
+
+        static List<long> Starts(string Path)
+        {
+            return TestHost.Requests.Where(r => r.StartsWith("/" + Path + " ")).Select(r => long.Parse(r.Split(' ')[1])).OrderBy(s => s).ToList();
+        }
+
+        [Fact]
+        public void ChunksFromTwoHostsAreAssembled()
+        {
+            Assert.Equal("complete multi.bin", Download(new Watch(), "multi.bin", "range/a/multi.bin", "range/b/multi.bin"));
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/multi.bin"));
+            Assert.Empty(Directory.GetFiles("Temp", "multi.bin*"));
+            Assert.NotEmpty(Starts("range/a/multi.bin"));
+            Assert.NotEmpty(Starts("range/b/multi.bin"));
+        }
+
+        [Fact]
+        public void HostServingBadChunksIsDropped()
+        {
+            Watch w = new Watch();
+            Assert.Equal("complete bad.bin", Download(w, "bad.bin", "flip/bad.bin", "range/bad.bin"));
+            Assert.Contains("dead " + TestHost.Url("flip/bad.bin") + " bad.bin", w.Events);
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/bad.bin"));
+        }
+
+        [Fact]
+        public void UnreachableHostsAndEscapingNamesAreErrors()
+        {
+            string Closed = "http://127.0.0.1:" + TestHost.FreePort() + "/a";
+            Watch w = new Watch();
+            w.Downloader.Download(new Queue<Uri>(new[] { new Uri(Closed), new Uri(Closed + "b") }), "dead.bin", (ulong)TestHost.Data.Length, ChunkHashes(), null);
+            Assert.Equal("error dead.bin NoHosts", w.Wait());
+
+            Assert.Equal("error ../x GeneralError", Download(new Watch(), "../x", "range/x"));
+        }
+
+        [Fact]
+        public void HostIgnoringRangeServesWholeFile()
+        {
+            Assert.Equal("complete norange.bin", Download(new Watch(), "norange.bin", "norange/norange.bin"));
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/norange.bin"));
+        }
+
+        [Fact]
+        public void PartsInTempAreResumed()
+        {
+            File.WriteAllBytes("Temp/resume.bin0.tmp", TestHost.Data.Take(TestHost.ChunkSize).ToArray());
+            File.WriteAllBytes("Temp/resume.bin1.tmp", TestHost.Data.Skip(TestHost.ChunkSize).Take(TestHost.ChunkSize / 2).ToArray());
+            Assert.Equal("complete resume.bin", Download(new Watch(), "resume.bin", "range/resume.bin"));
+            Assert.Equal(new List<long> { TestHost.ChunkSize * 3 / 2, TestHost.ChunkSize * 2 }, Starts("range/resume.bin"));
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/resume.bin"));
+        }
+
+        [Fact]
+        public void StoppedDownloadKeepsItsPartAndResumes()
+        {
+            Watch w = new Watch();
+            w.Downloader.Download(new Queue<Uri>(new[] { TestHost.Url("slow/stop.bin") }), "stop.bin", (ulong)TestHost.Data.Length, ChunkHashes(), null);
+            while (w.Progress == 0) Thread.Sleep(10);
+            w.Downloader.Stop();
+            Assert.Equal("stop", w.Wait());
+            long Kept = new FileInfo("Temp/stop.bin0.tmp").Length;
+            Assert.InRange(Kept, 1, TestHost.ChunkSize - 1);
+
+            Assert.Equal("complete stop.bin", Download(new Watch(), "stop.bin", "range/stop.bin"));
+            Assert.Equal(Kept, Starts("range/stop.bin")[0]);
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/stop.bin"));
+        }
+    }
+}
