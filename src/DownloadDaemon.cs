@@ -129,8 +129,9 @@ namespace NetLib
             {
                 HttpWebResponse ErrorResponse = e.Response as HttpWebResponse;
                 if (ErrorResponse == null) return HostError.DeadHost;
+                HttpStatusCode Status = ErrorResponse.StatusCode;
                 ErrorResponse.Close();
-                return ErrorResponse.StatusCode == HttpStatusCode.NotFound ? HostError.NoFile : HostError.DeadHost;
+                return Status == HttpStatusCode.NotFound ? HostError.NoFile : HostError.DeadHost;
             }
             catch (Exception)
             {
