@@ -187,6 +187,7 @@ namespace NetLib
         {
 
             Console.WriteLine("Starting to download {0} to {1}", Url, FileName);
+            this.FileName = FileName;
             BytesDownloaded = 0;
 
             DownloadDaemon d = new DownloadDaemon();
@@ -212,7 +213,7 @@ namespace NetLib
 
             BytesDownloaded = 0;
             Console.WriteLine("Starting to download {0} to {1}", Url, FileName);
-            String Path = FileName;
+            String Path = "Installs/" + FileName;
             FileStream TmpFile;
 
             if (File.Exists(Path))
@@ -234,6 +235,7 @@ namespace NetLib
                 DaemonList.Add(d);
             }
 
+            ProgressChecker.Enabled = true;
             if (FileSize == 0)
             {
                 d.Download(Url, Path, 0, 0);
@@ -480,6 +482,8 @@ namespace NetLib
             {
                 if (FileName != null && !IsInsideFolder("Installs", FileName)) return false;
                 if (File.Exists("Installs/" + FileName)) File.Delete("Installs/" + FileName);
+                this.FileName = FileName;
+                this.FileSize = FileSize;
                 return RemoveTempFiles();
             }
             catch (Exception)

@@ -138,5 +138,48 @@ namespace NetLib.Tests
             Assert.Equal(Kept, Starts("range/stop.bin")[0]);
             Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/stop.bin"));
         }
+
+        [Fact]
+        public void SingleFileDownload()
+        {
+            Watch w = new Watch();
+            w.Downloader.Download(TestHost.Url("range/single.bin"), "single.bin");
+            Assert.Equal("complete single.bin", w.Wait());
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("single.bin"));
+
+            w = new Watch();
+            w.Downloader.Download(TestHost.Url("missing/single.bin"), "missing.bin");
+            Assert.Equal("error missing.bin NoHosts", w.Wait());
+        }
+
+        [Fact]
+        public void SingleFileDownloadResumesAndChecksHash()
+        {
+            string Hash = Md5(TestHost.Data, 0, TestHost.Data.Length);
+            File.WriteAllBytes("Installs/hashed.bin", TestHost.Data.Take(TestHost.ChunkSize).ToArray());
+            Watch w = new Watch();
+            w.Downloader.Download(TestHost.Url("slow/hashed.bin"), "hashed.bin", (ulong)TestHost.Data.Length, Hash);
+            Assert.Equal("complete hashed.bin", w.Wait());
+            Assert.Equal(new List<long> { TestHost.ChunkSize }, Starts("slow/hashed.bin"));
+            Assert.True(w.Progress > TestHost.ChunkSize);
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/hashed.bin"));
+
+            w = new Watch();
+            w.Downloader.Download(TestHost.Url("flip/flipped.bin"), "flipped.bin", (ulong)TestHost.Data.Length, Hash);
+            Assert.Equal("error flipped.bin NoHosts", w.Wait());
+            Assert.Contains("dead " + TestHost.Url("flip/flipped.bin") + " flipped.bin", w.Events);
+        }
+
+        [Fact]
+        public void PurgeRemovesFileAndParts()
+        {
+            File.WriteAllBytes("Installs/purge.bin", new byte[1]);
+            for (int i = 0; i < 3; i++) File.WriteAllBytes("Temp/purge.bin" + i + ".tmp", new byte[1]);
+            Assert.True(new FileDownloader(4, TestHost.ChunkSize).Purge("purge.bin", (ulong)TestHost.Data.Length));
+            Assert.False(File.Exists("Installs/purge.bin"));
+            Assert.Empty(Directory.GetFiles("Temp", "purge.bin*"));
+
+            Assert.False(new FileDownloader(4, TestHost.ChunkSize).Purge("../x", 1));
+        }
     }
 }
