@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace NetLib
 {
-    class SizeChecker
+    public class SizeChecker
     {
         private int Depth = 0;
 

@@ -181,5 +181,13 @@ namespace NetLib.Tests
 
             Assert.False(new FileDownloader(4, TestHost.ChunkSize).Purge("../x", 1));
         }
+
+        [Fact]
+        public void SizeCheckerGetsSize()
+        {
+            Assert.Equal(TestHost.Data.Length, new SizeChecker().GetSize(TestHost.Url("range/size.bin")));
+            Assert.Equal(TestHost.Data.Length, new SizeChecker().GetSize(TestHost.Url("html/page")));
+            Assert.Equal(0, new SizeChecker().GetSize(new Uri("http://127.0.0.1:" + TestHost.FreePort() + "/a")));
+        }
     }
 }
