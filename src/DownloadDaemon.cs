@@ -81,7 +81,8 @@ namespace NetLib
                 }
 
                 FileRangeBegin += (ulong)FileOut.Length;
-                if (Ranged && FileRangeEnd != 0 && FileRangeBegin > FileRangeEnd) return null;
+                bool Bounded = Ranged && FileRangeEnd != 0;
+                if (Bounded && FileRangeBegin > FileRangeEnd) return null;
 
                 Request = (HttpWebRequest)WebRequest.Create(Url);
                 Request.Timeout = 10000;
@@ -100,7 +101,6 @@ namespace NetLib
 
                 Stream FileIn = Response.GetResponseStream();
                 byte[] Buffer = new byte[8192];
-                bool Bounded = Ranged && FileRangeEnd != 0;
                 ulong Remaining = Bounded ? FileRangeEnd - FileRangeBegin + 1 : ulong.MaxValue;
 
                 while (Remaining > 0 && !Stopped)
