@@ -67,7 +67,7 @@ namespace NetLib
             ProgressChecker.Interval = 100;
 
             PauseTimer.Elapsed += t_Elapsed;
-            PauseTimer.AutoReset = true;
+            PauseTimer.AutoReset = false;
             
             
 
@@ -126,7 +126,11 @@ namespace NetLib
 
                 TotalRanges = (int)Math.Ceiling((decimal)FileSize / ChunkSize);
 
-                if (UrlList.Count == 0) OnError(FileName, FileDownloadError.NoHosts);
+                if (UrlList.Count == 0)
+                {
+                    OnError(FileName, FileDownloadError.NoHosts);
+                    return;
+                }
 
                 for (uint i = 0; i < TotalRanges; i++)
                 {
@@ -188,6 +192,7 @@ namespace NetLib
 
             Console.WriteLine("Starting to download {0} to {1}", Url, FileName);
             this.FileName = FileName;
+            this.Hash = null;
             BytesDownloaded = 0;
 
             DownloadDaemon d = new DownloadDaemon();
@@ -195,6 +200,11 @@ namespace NetLib
             d.OnError = DownloaderSingle_Error;
             d.OnProgress = Downloader_Progress;
             d.OnStop = Downloader_Stop;
+
+            lock (DaemonListLock)
+            {
+                DaemonList.Add(d);
+            }
 
             if(File.Exists(FileName))
             {
@@ -398,6 +408,7 @@ namespace NetLib
                 {
                     if (AssembleAttempts++ == 3)
                     {
+                        FileOut.Close();
                         Console.WriteLine("Filedownloader assembly continuous error: {0} : {1}", FileName, e.Message);
                         OnError(FileName, FileDownloadError.IOError);
                         return;
@@ -406,6 +417,7 @@ namespace NetLib
                     {
                         FileRanges.Enqueue(i);
                     }
+                    NumRanges--;
                     
                     FileOut.Close();
                     SpawnDownloader();
@@ -439,7 +451,7 @@ namespace NetLib
             }
 
             FileOut.Close();
-            RemoveTempFiles();
+            RemoveTempFiles(FileName, FileSize);
             OnComplete(FileName);
         }
 
@@ -455,7 +467,7 @@ namespace NetLib
             return FullPath.StartsWith(BasePath, StringComparison.OrdinalIgnoreCase);
         }
 
-        private bool RemoveTempFiles()
+        private bool RemoveTempFiles(string FileName, ulong FileSize)
         {
             try
             {
@@ -482,9 +494,7 @@ namespace NetLib
             {
                 if (FileName != null && !IsInsideFolder("Installs", FileName)) return false;
                 if (File.Exists("Installs/" + FileName)) File.Delete("Installs/" + FileName);
-                this.FileName = FileName;
-                this.FileSize = FileSize;
-                return RemoveTempFiles();
+                return RemoveTempFiles(FileName, FileSize);
             }
             catch (Exception)
             {
@@ -527,6 +537,7 @@ namespace NetLib
                 FileRanges.Enqueue(FileRange);
             }
             switch (e) {
+                case HostError.NoFile:
                 case HostError.DeadHost:
                     OnDeadHost(Url, FileName);
                     SpawnDownloader();
@@ -565,7 +576,7 @@ namespace NetLib
                 OnError(FileName, FileDownloadError.NoHosts);
                 return;
             }
-            else if (e == HostError.DeadHost)
+            else if (e == HostError.DeadHost || e == HostError.UnresumableHost)
             {
                 OnError(FileName, FileDownloadError.NoHosts);
             }
@@ -638,7 +649,10 @@ namespace NetLib
 
             if (TmpHash.ToString() != Hashes[(int)FileRange])
             {
-                BytesDownloaded -= FileRangeEnd - FileRangeBegin + 1;
+                lock (BytesDownloadedLock)
+                {
+                    BytesDownloaded -= FileRangeEnd - FileRangeBegin + 1;
+                }
                 File.Delete("Temp/" + FileName + FileRange + ".tmp");
                 lock(FileRanges)
                 {

@@ -21,12 +21,12 @@ namespace NetLib
                 byte[] buf = new byte[1024];
                 HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(Url);
                 myRequest.Timeout = 10000;
-                HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
-                if (myResponse.ContentType == "text/html")
+                using HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
+                if (myResponse.ContentType.StartsWith("text/html"))
                 {
-                    StreamReader sr = new StreamReader(myResponse.GetResponseStream());
+                    using StreamReader sr = new StreamReader(myResponse.GetResponseStream());
                     string str = sr.ReadToEnd();
-                    Match m = Regex.Match(str, "<iframe [^>]+ src=\"([^\"]+)\"");
+                    Match m = Regex.Match(str, "<iframe (?:[^>]+ )?src=\"([^\"]+)\"");
 
                     if (m.Success)
                     {
@@ -34,7 +34,7 @@ namespace NetLib
                         {
                             return 0;
                         }
-                        return GetSize(new Uri(m.Groups[1].Value));
+                        return GetSize(new Uri(Url, m.Groups[1].Value));
                     }
 
 
@@ -46,6 +46,10 @@ namespace NetLib
             catch (Exception)
             {
                 return 0;
+            }
+            finally
+            {
+                Depth = 0;
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -18,9 +19,9 @@ namespace NetLib.Tests
             public ulong Progress;
             readonly ManualResetEventSlim Ended = new ManualResetEventSlim();
 
-            public Watch()
+            public Watch(FileDownloader Reused = null)
             {
-                Downloader = new FileDownloader(4, TestHost.ChunkSize);
+                Downloader = Reused ?? new FileDownloader(4, TestHost.ChunkSize);
                 Downloader.OnComplete = Name => End("complete " + Name);
                 Downloader.OnError = (Name, e) => End("error " + Name + " " + e);
                 Downloader.OnStop = () => End("stop");
@@ -65,9 +66,14 @@ namespace NetLib.Tests
             return Hashes;
         }
 
-        static string Download(Watch w, string Name, params string[] Paths)
+        static void Start(Watch w, string Name, params string[] Paths)
         {
             w.Downloader.Download(new Queue<Uri>(Paths.Select(TestHost.Url)), Name, (ulong)TestHost.Data.Length, ChunkHashes(), Md5(TestHost.Data, 0, TestHost.Data.Length));
+        }
+
+        static string Download(Watch w, string Name, params string[] Paths)
+        {
+            Start(w, Name, Paths);
             return w.Wait();
         }
 
@@ -84,6 +90,13 @@ namespace NetLib.Tests
             Assert.Empty(Directory.GetFiles("Temp", "multi.bin*"));
             Assert.NotEmpty(Starts("range/a/multi.bin"));
             Assert.NotEmpty(Starts("range/b/multi.bin"));
+
+            Watch w = new Watch();
+            Start(w, "lost.bin", "slow/lost.bin");
+            while (!File.Exists("Temp/lost.bin1.tmp")) Thread.Sleep(10);
+            File.Delete("Temp/lost.bin0.tmp");
+            Assert.Equal("complete lost.bin", w.Wait());
+            Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/lost.bin"));
         }
 
         [Fact]
@@ -104,6 +117,7 @@ namespace NetLib.Tests
             Assert.Equal("error dead.bin NoHosts", w.Wait());
 
             Assert.Equal("error ../x GeneralError", Download(new Watch(), "../x", "range/x"));
+            Assert.Equal("error gone.bin NoHosts", Download(new Watch(), "gone.bin", "missing/gone.bin"));
         }
 
         [Fact]
@@ -127,9 +141,10 @@ namespace NetLib.Tests
         public void StoppedDownloadKeepsItsPartAndResumes()
         {
             Watch w = new Watch();
-            w.Downloader.Download(new Queue<Uri>(new[] { TestHost.Url("slow/stop.bin") }), "stop.bin", (ulong)TestHost.Data.Length, ChunkHashes(), null);
+            Start(w, "stop.bin", "slow/stop.bin");
             while (w.Progress == 0) Thread.Sleep(10);
             w.Downloader.Stop();
+            Stopwatch SinceStop = Stopwatch.StartNew();
             Assert.Equal("stop", w.Wait());
             long Kept = new FileInfo("Temp/stop.bin0.tmp").Length;
             Assert.InRange(Kept, 1, TestHost.ChunkSize - 1);
@@ -137,6 +152,9 @@ namespace NetLib.Tests
             Assert.Equal("complete stop.bin", Download(new Watch(), "stop.bin", "range/stop.bin"));
             Assert.Equal(Kept, Starts("range/stop.bin")[0]);
             Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/stop.bin"));
+
+            Thread.Sleep(Math.Max(0, 18000 - (int)SinceStop.ElapsedMilliseconds));
+            lock (w.Events) Assert.Equal(2, w.Events.Count(e => e == "stop"));
         }
 
         [Fact]
@@ -150,6 +168,13 @@ namespace NetLib.Tests
             w = new Watch();
             w.Downloader.Download(TestHost.Url("missing/single.bin"), "missing.bin");
             Assert.Equal("error missing.bin NoHosts", w.Wait());
+
+            w = new Watch();
+            w.Downloader.Download(TestHost.Url("slow/single.bin"), "single.bin");
+            while (w.Progress == 0) Thread.Sleep(10);
+            w.Downloader.Stop();
+            Assert.Equal("stop", w.Wait());
+            Assert.InRange(new FileInfo("single.bin").Length, 1, TestHost.Data.Length - 1);
         }
 
         [Fact]
@@ -164,6 +189,15 @@ namespace NetLib.Tests
             Assert.True(w.Progress > TestHost.ChunkSize);
             Assert.Equal(TestHost.Data, File.ReadAllBytes("Installs/hashed.bin"));
 
+            w = new Watch(w.Downloader);
+            w.Downloader.Download(TestHost.Url("range/plain.bin"), "plain.bin");
+            Assert.Equal("complete plain.bin", w.Wait());
+
+            File.WriteAllBytes("Installs/whole.bin", TestHost.Data.Take(TestHost.ChunkSize).ToArray());
+            w = new Watch();
+            w.Downloader.Download(TestHost.Url("norange/whole.bin"), "whole.bin", (ulong)TestHost.Data.Length, Hash);
+            Assert.Equal("error whole.bin NoHosts", w.Wait());
+
             w = new Watch();
             w.Downloader.Download(TestHost.Url("flip/flipped.bin"), "flipped.bin", (ulong)TestHost.Data.Length, Hash);
             Assert.Equal("error flipped.bin NoHosts", w.Wait());
@@ -175,9 +209,12 @@ namespace NetLib.Tests
         {
             File.WriteAllBytes("Installs/purge.bin", new byte[1]);
             for (int i = 0; i < 3; i++) File.WriteAllBytes("Temp/purge.bin" + i + ".tmp", new byte[1]);
-            Assert.True(new FileDownloader(4, TestHost.ChunkSize).Purge("purge.bin", (ulong)TestHost.Data.Length));
+            Watch w = new Watch();
+            Start(w, "kept.bin", "slow/kept.bin");
+            Assert.True(w.Downloader.Purge("purge.bin", (ulong)TestHost.Data.Length));
             Assert.False(File.Exists("Installs/purge.bin"));
             Assert.Empty(Directory.GetFiles("Temp", "purge.bin*"));
+            Assert.Equal("complete kept.bin", w.Wait());
 
             Assert.False(new FileDownloader(4, TestHost.ChunkSize).Purge("../x", 1));
         }
@@ -185,9 +222,11 @@ namespace NetLib.Tests
         [Fact]
         public void SizeCheckerGetsSize()
         {
-            Assert.Equal(TestHost.Data.Length, new SizeChecker().GetSize(TestHost.Url("range/size.bin")));
-            Assert.Equal(TestHost.Data.Length, new SizeChecker().GetSize(TestHost.Url("html/page")));
-            Assert.Equal(0, new SizeChecker().GetSize(new Uri("http://127.0.0.1:" + TestHost.FreePort() + "/a")));
+            SizeChecker Checker = new SizeChecker();
+            Assert.Equal(TestHost.Data.Length, Checker.GetSize(TestHost.Url("range/size.bin")));
+            for (int i = 0; i < 6; i++) Assert.Equal(TestHost.Data.Length, Checker.GetSize(TestHost.Url("html/page")));
+            Assert.Equal(TestHost.Data.Length, Checker.GetSize(TestHost.Url("html/first")));
+            Assert.Equal(0, Checker.GetSize(new Uri("http://127.0.0.1:" + TestHost.FreePort() + "/a")));
         }
     }
 }

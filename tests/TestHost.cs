@@ -8,7 +8,8 @@ namespace NetLib.Tests
 {
     // An HTTP host on 127.0.0.1 serving Data. The first segment of the path sets its manner:
     // range (honours Range with 206), norange (always the whole file with 200), flip (honours Range, every byte flipped),
-    // missing (404), slow (as range, 64 KiB every 50 ms), html (a text/html page with an iframe pointing at /range/).
+    // missing (404), slow (as range, 64 KiB every 50 ms), html (a text/html page with an iframe pointing at /range/,
+    // its src first and relative at /html/first).
     public static class TestHost
     {
         public const int ChunkSize = 1048576;
@@ -80,8 +81,8 @@ namespace NetLib.Tests
                 if (Mode == "html")
                 {
                     Response.StatusCode = 200;
-                    Response.ContentType = "text/html";
-                    Body = System.Text.Encoding.ASCII.GetBytes("<html><iframe width=\"1\" src=\"" + Url("range/file") + "\"></iframe></html>");
+                    Response.ContentType = "text/html; charset=utf-8";
+                    Body = System.Text.Encoding.ASCII.GetBytes(Path == "/html/first" ? "<html><iframe src=\"../range/file\"></iframe></html>" : "<html><iframe width=\"1\" src=\"" + Url("range/file") + "\"></iframe></html>");
                 }
                 if (Mode == "flip")
                 {
