@@ -66,7 +66,7 @@ namespace NetLib
             ProgressChecker.Elapsed += ProgressChecker_Elapsed;
             ProgressChecker.Interval = 100;
 
-            PauseTimer.Elapsed += t_Elapsed;
+            PauseTimer.Elapsed += PauseTimer_Elapsed;
             PauseTimer.AutoReset = false;
             
             
@@ -273,7 +273,7 @@ namespace NetLib
             }
         }
 
-        private void t_Elapsed(object sender, EventArgs e)
+        private void PauseTimer_Elapsed(object sender, EventArgs e)
         {
             OnStop();
         }
@@ -311,11 +311,11 @@ namespace NetLib
                                 OnError(FileName, FileDownloadError.NoHosts);
                                 return;
                             }
-                            Uri l;
+                            Uri DownloadHost;
                             DownloadDaemon d;
                             lock (UnresumableHosts)
                             {
-                                l = UnresumableHosts.Dequeue();
+                                DownloadHost = UnresumableHosts.Dequeue();
                                 NumConnections++;
                             }
                             d = new DownloadDaemon();
@@ -329,7 +329,7 @@ namespace NetLib
                             d.OnError = DownloaderSingle_Error;
                             d.OnProgress = Downloader_Progress;
                             d.OnStop = Downloader_Stop;
-                            d.Download(l, "Installs/" + FileName);
+                            d.Download(DownloadHost, "Installs/" + FileName);
                         }
                         else
                         {
