@@ -567,8 +567,6 @@ namespace NetLib
                 return;
             }
 
-            uint FileRange = (uint)(FileRangeBegin / ChunkSize);
-
             Console.WriteLine("_Downloading {0} failed with error {1}", FileName, e.ToString());
 
             if (e == HostError.BadFile)

@@ -18,7 +18,6 @@ namespace NetLib
         {
             try
             {
-                byte[] buf = new byte[1024];
                 HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(Url);
                 myRequest.Timeout = 10000;
                 using HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
